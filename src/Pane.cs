@@ -237,7 +237,7 @@ class Pane : Panel {
     /// The child folder's name is passed as the selection. For example, going up from "C:\a\b"
     /// selects "b" in "C:\a".
     /// </summary>
-    public void Up() { var p = Logic.Parent(Dir); if (p != null) Go(p, Dir.Substring(Dir.TrimEnd('\\').LastIndexOf('\\') + 1)); }
+    public void Up() { var p = Logic.Parent(Dir); if (p != null) Go(p, Path.GetFileName(Dir)); }
 
     public void Reload() { Load(Selected().Select(x => x.Name).FirstOrDefault()); }
 

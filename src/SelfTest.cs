@@ -56,6 +56,8 @@ namespace AlvoRia
             var hidden = Path.Combine(L, ".hidden");
             File.WriteAllText(hidden, "h");
             File.SetAttributes(hidden, FileAttributes.Hidden);
+            // 前回の設定: 左は右のフォルダ、右は左のフォルダ、お気に入りは左のフォルダ
+            File.WriteAllText(App.Conf, "left=" + R + "\nright=" + L + "\nfavs=" + L + "\n");
             var app = new App();
             app.StartPosition = FormStartPosition.Manual;
             // Placing the window far off-screen keeps it out of view while it still builds its
@@ -64,6 +66,11 @@ namespace AlvoRia
             app.Show();
             Application.DoEvents();
             Console.WriteLine("窓まで " + launchSw.ElapsedMilliseconds + " ms");
+            Func<string, ToolStripMenuItem> menu = t => app.MainMenuStrip.Items.OfType<ToolStripMenuItem>()
+                .SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).First(x => x.Text == t);
+            ok(app.left.Dir == R && app.right.Dir == L, "前回の場所で開く");
+            menu(L).PerformClick();
+            ok(app.left.Dir == L, "お気に入りへ行く");
             app.left.Go(L, null);
             app.right.Go(R, null);
             // Six entries on the left are the four sample files, the 資料 folder and .hidden, so the
@@ -80,6 +87,15 @@ namespace AlvoRia
             app.left.filterBox.Text = "見積"; ok(app.left.view.Count == 2 && app.left.status.Text.Contains("しぼり込み中"), "しぼり込み");
             app.left.filterBox.Text = "れぽーと"; ok(app.left.view.Count == 1, "ひらがなでカタカナ");
             app.left.filterBox.Text = "";
+            menu("隠しファイルを出す").PerformClick();
+            ok(app.left.view.Any(x => x.Name == ".hidden"), "隠しファイルを出す");
+            menu("隠しファイルを出す").PerformClick();
+            var click = typeof(ListView).GetMethod("OnColumnClick",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            click.Invoke(app.left.list, new object[] { new ColumnClickEventArgs(1) });
+            ok(string.Join(",", app.left.view.Select(x => x.Name)) == "資料,レポート.docx,見積書10.pdf,見積書2.pdf,memo.txt" &&
+               app.left.list.Columns[1].Text.EndsWith("▼"), "見出しで大きさ順（大きい順）");
+            click.Invoke(app.left.list, new object[] { new ColumnClickEventArgs(0) });
             app.SetCompare(true);
             var aa = app.left.all.First(x => x.Name == "memo.txt");
             var rr = app.right.all.First(x => x.Name == "右だけ.txt");
@@ -96,6 +112,10 @@ namespace AlvoRia
             app.CopyMove(false);
             Pump(() => app.busy == 0 && app.right.all.Any(x => x.Name == "見積書2.pdf"), 8000);
             ok(File.Exists(Path.Combine(R, "見積書2.pdf")) && File.Exists(Path.Combine(L, "見積書2.pdf")), "コピー（左は残る）");
+            app.left.Select(app.left.view.FindIndex(x => x.Name == "memo.txt"));
+            app.CopyMove(false);
+            Pump(() => app.busy == 0 && File.ReadAllText(Path.Combine(R, "memo.txt")) == "memo.txt", 8000);
+            ok(File.ReadAllText(Path.Combine(R, "memo.txt")) == "memo.txt", "あるファイルへのコピーは置きかえる");
             app.left.Select(app.left.view.FindIndex(x => x.Name == "レポート.docx"));
             app.CopyMove(true);
             Pump(() => app.busy == 0 && !app.left.all.Any(x => x.Name == "レポート.docx"), 8000);
@@ -119,6 +139,13 @@ namespace AlvoRia
             // from disk rather than relying on a case-insensitive File.Exists.
             ok(app.Rename(app.left, "メモ.txt", "メモ.TXT") &&
                Directory.GetFiles(L, "メモ.*")[0].EndsWith("メモ.TXT"), "大文字・小文字だけの変更");
+            ok(!app.Rename(app.left, "メモ.TXT", "memo (2).txt") && !app.Rename(app.left, "メモ.TXT", " ") &&
+               File.Exists(Path.Combine(L, "メモ.TXT")) && File.Exists(Path.Combine(L, "memo (2).txt")), "使われている名前・空の名前は断る");
+            Pump(() => app.left.all.Any(x => x.Name == "memo (2).txt"), 3000);
+            app.left.Select(app.left.view.FindIndex(x => x.Name == "memo (2).txt"));
+            app.Delete(false);
+            Pump(() => app.busy == 0 && !File.Exists(Path.Combine(L, "memo (2).txt")), 8000);
+            ok(!File.Exists(Path.Combine(L, "memo (2).txt")), "ごみ箱へ");
             // The second call has to avoid the name the first one just made, which gives the "
             // (2)" suffix that the next check expects.
             app.NewFolder(); app.NewFolder();
@@ -142,6 +169,8 @@ namespace AlvoRia
                 "上へ戻ると今いたフォルダを選んでいる");
             app.left.Back();
             ok(app.left.Dir.EndsWith("資料"), "戻る");
+            app.left.Fwd();
+            ok(app.left.Dir == L, "進む");
             app.left.Go(Path.Combine(probe, "ない"), null);
             Pump(() => app.left.Error != null, 2000);
             ok(app.left.status.Text.Contains("見つかりません"), "無いフォルダ: " + app.left.status.Text);
@@ -151,6 +180,14 @@ namespace AlvoRia
             app.SetCompare(true);
             Application.DoEvents();
             app.right.Select(0);
+            ok(app.left.all.First(x => x.Name == "見積書2.pdf").Mark == 4, "同じ時刻は同じ");
+            var drop = Path.Combine(probe, "落とす.txt");
+            File.WriteAllText(drop, "d");
+            typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(app.right.list, new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { drop }),
+                                                                         0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+            Pump(() => app.busy == 0 && File.Exists(Path.Combine(R, "落とす.txt")), 8000);
+            ok(File.Exists(Path.Combine(R, "落とす.txt")) && File.Exists(drop), "落としたファイルをコピー");
             app.left.list.Focus();
             using (var bmp = new Bitmap(app.Width, app.Height))
             {
@@ -161,6 +198,25 @@ namespace AlvoRia
             app.SaveConf();
             var conftxt = File.ReadAllText(App.Conf);
             ok(conftxt.Contains("left=" + L) && conftxt.Contains("favs=" + L), "左右の場所とお気に入りを覚える");
+            // 決まりごと
+            var t0 = new DateTime(2026, 12, 13, 9, 5, 0);
+            var items = new[] {
+                new Item { Name = "a.txt", Size = 30, Time = t0 }, new Item { Name = "B.log", Size = 10, Time = t0.AddHours(1) },
+                new Item { Name = "c.doc", Size = 20, Time = t0.AddHours(-1) }, new Item { Name = "d", IsDir = true, Time = t0 } };
+            Func<int, bool, string> order = (k, d) => string.Join(",", Logic.Sort(items, k, d).Select(x => x.Name));
+            ok(order(0, false) == "d,a.txt,B.log,c.doc" && order(1, false) == "d,B.log,c.doc,a.txt" && order(1, true) == "d,a.txt,c.doc,B.log" &&
+               order(2, false) == "d,c.doc,B.log,a.txt" && order(3, false) == "d,c.doc,a.txt,B.log", "並べ替え（名前・大きさ・逆順・種類・時刻）");
+            ok(Logic.SizeText(1023) == "1023 B" && Logic.SizeText(1024) == "1.0 KB" && Logic.SizeText(10240) == "10 KB" &&
+               Logic.SizeText(1048576) == "1.0 MB", "大きさの書き方: " + Logic.SizeText(1024));
+            ok(Logic.TimeText(t0, t0.AddHours(14)) == "09:05" && Logic.TimeText(t0, t0.AddDays(1)) == "12/13 09:05" &&
+               Logic.TimeText(t0, t0.AddDays(30)) == "2026/12/13", "日時の書き方: " + Logic.TimeText(t0, t0.AddDays(1)));
+            ok(Logic.StemLength("a.b.txt", false) == 3 && Logic.StemLength(".hidden", false) == 7 && Logic.StemLength("v1.2", true) == 4,
+               "拡張子の手前");
+            ok(Logic.Parent(Path.GetPathRoot(probe)) == null && Logic.Parent(L) == probe, "根の上はない");
+            ok(Logic.ReadPath(" \"" + L + "\" ", "/") == L && Logic.ReadPath("~", probe) == probe && Logic.ReadPath("左", probe) == L &&
+               Logic.ReadPath("  ", probe) == null, "パス欄の読み方");
+            ok(Logic.SelText(new System.Collections.Generic.List<Item>()) == "" &&
+               Logic.SelText(items.ToList()) == "4個を選択（60 B）", "選んだ数と大きさ: " + Logic.SelText(items.ToList()));
             ok(App.Errors == 0, "思わぬ失敗なし（" + App.Errors + "）");
             Console.WriteLine("メモリ " + (Process.GetCurrentProcess().WorkingSet64 / 1048576) + " MB");
             app.Close();
