@@ -212,11 +212,11 @@ class App : Form {
     }
 
     public bool Rename(Pane p, string from, string to) {
-        string a = Path.Combine(p.Dir, from), b = Path.Combine(p.Dir, to);
         bool caseOnly = string.Equals(from, to, StringComparison.OrdinalIgnoreCase);
-        string why = to.Trim().Length == 0 ? "名前が空です"
-                   : to.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ? "名前に使えない文字があります"
-                   : !caseOnly && (File.Exists(b) || Directory.Exists(b)) ? to + " はもうあります" : null;
+        string why = to.Trim().Length == 0 ? "名前が空です" : to.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ? "名前に使えない文字があります" : null;
+        // 使えない文字を調べてからパスにする（Windows では Path.Combine が例外を出す）
+        string a = Path.Combine(p.Dir, from), b = why == null ? Path.Combine(p.Dir, to) : null;
+        if (why == null && !caseOnly && (File.Exists(b) || Directory.Exists(b))) why = to + " はもうあります";
         if (why != null) { if (Testing) Console.WriteLine(why); else MessageBox.Show(this, why, Text); return false; }
         try {
             Action<string, string> mv = Directory.Exists(a) ? (Action<string, string>)Directory.Move : File.Move;

@@ -139,8 +139,8 @@ namespace AlvoRia
             // from disk rather than relying on a case-insensitive File.Exists.
             ok(app.Rename(app.left, "メモ.txt", "メモ.TXT") &&
                Directory.GetFiles(L, "メモ.*")[0].EndsWith("メモ.TXT"), "大文字・小文字だけの変更");
-            ok(!app.Rename(app.left, "メモ.TXT", "memo (2).txt") && !app.Rename(app.left, "メモ.TXT", " ") &&
-               File.Exists(Path.Combine(L, "メモ.TXT")) && File.Exists(Path.Combine(L, "memo (2).txt")), "使われている名前・空の名前は断る");
+            ok(!app.Rename(app.left, "メモ.TXT", "memo (2).txt") && !app.Rename(app.left, "メモ.TXT", " ") && !app.Rename(app.left, "メモ.TXT", "a/b") &&
+               File.Exists(Path.Combine(L, "メモ.TXT")) && File.Exists(Path.Combine(L, "memo (2).txt")), "使われている名前・空・使えない文字は断る");
             Pump(() => app.left.all.Any(x => x.Name == "memo (2).txt"), 3000);
             app.left.Select(app.left.view.FindIndex(x => x.Name == "memo (2).txt"));
             app.Delete(false);
@@ -186,8 +186,9 @@ namespace AlvoRia
             typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(app.right.list, new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { drop }),
                                                                          0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
-            Pump(() => app.busy == 0 && File.Exists(Path.Combine(R, "落とす.txt")), 8000);
+            Pump(() => app.busy == 0 && app.right.all.Any(x => x.Name == "落とす.txt"), 8000);
             ok(File.Exists(Path.Combine(R, "落とす.txt")) && File.Exists(drop), "落としたファイルをコピー");
+            ok(app.right.all.Any(x => x.Name == "落とす.txt" && x.Mark == 1), "読み直しても比べる");
             app.left.list.Focus();
             using (var bmp = new Bitmap(app.Width, app.Height))
             {
