@@ -174,7 +174,7 @@ class App : Form {
             if (string.Equals(Path.GetDirectoryName(src), dst, StringComparison.OrdinalIgnoreCase)) {
                 if (move) continue;
                 to = Path.Combine(dst, Free(dst, name, Directory.Exists(src)));
-            } else if (File.Exists(to) || Directory.Exists(to)) {
+            } else if (Exists(to)) {
                 var a = Testing ? DialogResult.Yes : MessageBox.Show(this, name + " はもうあります。置きかえますか？", Text,
                                                                      MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (a == DialogResult.Cancel) return;
@@ -207,16 +207,17 @@ class App : Form {
     // name が空いていなければ「名前 (2).拡張子」、(3)… の空いたもの
     static string Free(string dir, string name, bool isDir) {
         string stem = name.Substring(0, Logic.StemLength(name, isDir)), ext = name.Substring(stem.Length), r = name;
-        for (int i = 2; File.Exists(Path.Combine(dir, r)) || Directory.Exists(Path.Combine(dir, r)); i++) r = stem + " (" + i + ")" + ext;
+        for (int i = 2; Exists(Path.Combine(dir, r)); i++) r = stem + " (" + i + ")" + ext;
         return r;
     }
+    static bool Exists(string path) { return File.Exists(path) || Directory.Exists(path); }
 
     public bool Rename(Pane p, string from, string to) {
         bool caseOnly = string.Equals(from, to, StringComparison.OrdinalIgnoreCase);
         string why = to.Trim().Length == 0 ? "名前が空です" : to.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ? "名前に使えない文字があります" : null;
         // 使えない文字を調べてからパスにする（Windows では Path.Combine が例外を出す）
         string a = Path.Combine(p.Dir, from), b = why == null ? Path.Combine(p.Dir, to) : null;
-        if (why == null && !caseOnly && (File.Exists(b) || Directory.Exists(b))) why = to + " はもうあります";
+        if (why == null && !caseOnly && Exists(b)) why = to + " はもうあります";
         if (why != null) { if (Testing) Console.WriteLine(why); else MessageBox.Show(this, why, Text); return false; }
         try {
             Action<string, string> mv = Directory.Exists(a) ? (Action<string, string>)Directory.Move : File.Move;
