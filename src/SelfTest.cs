@@ -97,9 +97,8 @@ namespace AlvoRia
                app.left.list.Columns[1].Text.EndsWith("▼"), "見出しで大きさ順（大きい順）");
             click.Invoke(app.left.list, new object[] { new ColumnClickEventArgs(0) });
             app.SetCompare(true);
-            var aa = app.left.all.First(x => x.Name == "memo.txt");
-            var rr = app.right.all.First(x => x.Name == "右だけ.txt");
-            ok(aa.Mark == 2 && rr.Mark == 1 && app.right.all.First(x => x.Name == "memo.txt").Mark == 3,
+            ok(app.left.all.First(x => x.Name == "memo.txt").Mark == 2 && app.right.all.First(x => x.Name == "右だけ.txt").Mark == 1 &&
+                app.right.all.First(x => x.Name == "memo.txt").Mark == 3,
                 "左右を比べる（新しい・古い・片方だけ）");
             app.SetCompare(false);
             app.left.list.Focus();
