@@ -79,7 +79,6 @@ class Pane : Panel {
                 if (view[i].Name.StartsWith(q, StringComparison.CurrentCultureIgnoreCase)) { e.Index = i; return; }
         };
         list.ColumnClick += (o, e) => {
-            // Column 4 is the compare column and does not sort.
             if (e.Column > 3) return;                 // 比べは見出しで並べない
             if (SortKey == e.Column) SortDesc = !SortDesc;
             else { SortKey = e.Column; SortDesc = e.Column == 1 || e.Column == 3; }
