@@ -145,8 +145,8 @@ namespace AlvoRia
             app.Delete(false);
             Pump(() => app.busy == 0 && !File.Exists(Path.Combine(L, "memo (2).txt")), 8000);
             ok(!File.Exists(Path.Combine(L, "memo (2).txt")), "ごみ箱へ");
-            // The second call has to avoid the name the first one just made, which gives the "
-            // (2)" suffix that the next check expects.
+            // The second call has to avoid the name the first one just made, which gives the
+            // " (2)" suffix that the next check expects.
             app.NewFolder(); app.NewFolder();
             ok(Directory.Exists(Path.Combine(L, "新しいフォルダー")) &&
                Directory.Exists(Path.Combine(L, "新しいフォルダー (2)")), "新しいフォルダ");
